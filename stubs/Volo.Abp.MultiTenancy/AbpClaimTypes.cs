@@ -4,5 +4,5 @@ namespace Volo.Abp.Security.Claims;
 
 public static class AbpClaimTypes
 {
-    public static string TenantId { get; set; } = "tenantid";
+    public static string TenantId { get; } = "tenantid";
 }
