@@ -76,7 +76,18 @@ public class ApiTenantStore : ITenantStore
 
     private async Task<TenantConfiguration?> FetchAndCacheAsync(string cacheKey, string requestPath)
     {
-        using var response = await Http.GetAsync(_gatewayBaseUrl + requestPath).ConfigureAwait(false);
+        HttpResponseMessage response;
+        try
+        {
+            response = await Http.GetAsync(_gatewayBaseUrl + requestPath).ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            // Gateway unreachable or timed out: fail open too, and cache nothing.
+            return null;
+        }
+
+        using var responseScope = response;
         if (response.StatusCode is HttpStatusCode.NotFound or HttpStatusCode.NoContent)
         {
             Store(cacheKey, null);

@@ -147,6 +147,9 @@ public class ApiTenantStoreTests
         await uncached.FindAsync("acme");
         await uncached.FindAsync("acme");
         Assert.Equal(5, gateway.Calls);
+
+        await gateway.DisposeAsync();
+        Assert.Null(await store.FindAsync("unreachable"));
     }
 }
 
