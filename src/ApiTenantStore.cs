@@ -123,7 +123,7 @@ public class ApiTenantStore : ITenantStore
 
     private static void RemoveInFlight(string key, Lazy<Task<TenantConfiguration?>> task)
     {
-        ((ICollection<KeyValuePair<string, Lazy<Task<TenantConfiguration?>>>>)InFlight).Remove(new KeyValuePair<string, Lazy<Task<TenantConfiguration?>>>(key, task));
+        InFlight.TryRemove(new KeyValuePair<string, Lazy<Task<TenantConfiguration?>>>(key, task));
     }
 
     private bool TryGetCached(string key, out TenantConfiguration? value)
