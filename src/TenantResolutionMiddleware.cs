@@ -237,7 +237,7 @@ public class TenantResolutionMiddleware
     private async Task<string?> GetUserTenantClaimAsync(HttpContext context)
     {
         var principal = context.User;
-        if (!(principal?.Identity?.IsAuthenticated == true))
+        if (principal?.Identity?.IsAuthenticated != true)
         {
             try
             {
