@@ -1,8 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 
-using Oblalix.Shared.Hosting.MultiTenancy;
-
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
